@@ -1,0 +1,7 @@
+namespace FidoManager.Uaf.Client
+{
+    public class UafMessageHelper
+    {
+        public OperationHeader header { get; set; }
+    }
+}
