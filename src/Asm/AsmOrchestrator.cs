@@ -130,8 +130,10 @@ namespace FidoManager.Asm
 		/// <inheritdoc />
 		public void Uninitialize()
 		{
-			// Clearing the cached GetInfo output here does not clear Authenticators.
+			// The authenticators are cleared with the cached GetInfo output, so that the next
+			// start discovers them again.
 			m_GetInfoOut = null;
+			Authenticators.Clear();
 
 			// Cancel runs before Dispose because it sends a command through the provider.
 			Uaf.Asm.StatusCode status = Cancel();

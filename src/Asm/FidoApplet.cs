@@ -63,7 +63,7 @@ namespace FidoManager.Asm
                     byte[] COUNTERS_BLOB = FidoAppletWrapper.GenerateInitialCounterBlob(FidoSessionHandle);
 
                     m_Log.DebugFormat("Sending UAF Command with length: {0}", uafCommandTlv.Length);
-                    uint statusCode;
+                    int statusCode;
                     statusCode = FidoAppletWrapper.SendUAFCommand(FidoSessionHandle, ref COUNTERS_BLOB, uafCommandTlv, out respApdu);
                     // Any nonzero status drops the response and returns null, the same result as a
                     // failed init or an exception.

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
-using static FidoManager.Uaf.Client.MM.Utilities;
 
 namespace FidoManager.Uaf.Client
 {

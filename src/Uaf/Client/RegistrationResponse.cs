@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Text;
 using FidoManager.Asm;
+using FidoManager.Extensions;
 
 namespace FidoManager.Uaf.Client
 {

@@ -84,6 +84,53 @@ namespace FidoManager.Uaf.Client
     }
 
     /// <summary>
+    /// Result codes a server hands back after a registration, as UafStatusCode values
+    /// </summary>
+    public enum RegistrationNotifyCode : ushort
+    {
+        /// <summary>
+        /// the user cancelled the registration
+        /// </summary>
+        USER_CANCELLED_REGISTER = (ushort)ErrorCode.USER_CANCELLED,
+
+        /// <summary>
+        /// the server did not accept the authenticator's attestation
+        /// </summary>
+        REGISTER_RESULT_UNACCEPTABLE_AUTHENTICATOR_VERSION = (ushort)UafStatusCode.UnacceptableAttestation
+    }
+
+    /// <summary>
+    /// Result codes a server hands back after an authentication, as UafStatusCode values
+    /// </summary>
+    public enum AuthenticationNotifyCode : ushort
+    {
+        /// <summary>
+        /// the user cancelled the authentication
+        /// </summary>
+        USER_CANCELLED_AUTH = (ushort)ErrorCode.USER_CANCELLED,
+
+        /// <summary>
+        /// the server does not know the key
+        /// </summary>
+        AUTH_RESULT_UNKNOWN_KEY = (ushort)UafStatusCode.UnknownKeyID,
+
+        /// <summary>
+        /// the authenticator is not secure enough for the server
+        /// </summary>
+        AUTH_RESULT_INSUFFICIENT_AUTHENTICATOR_SECURITY_LEVEL = (ushort)UafStatusCode.UnacceptableAuthenticator,
+
+        /// <summary>
+        /// the server does not trust the facet
+        /// </summary>
+        AUTH_RESULT_UNTRUSTED_FACET_ID = (ushort)UafStatusCode.Forbidden,
+
+        /// <summary>
+        /// the server did not accept the authenticator's attestation
+        /// </summary>
+        REGISTER_RESULT_UNACCEPTABLE_AUTHENTICATOR_VERSION = (ushort)UafStatusCode.UnacceptableAttestation
+    }
+
+    /// <summary>
     /// Operation type
     /// </summary>
     internal enum Operation
