@@ -545,12 +545,12 @@ namespace FidoManager.Asm
 							}
 
 							TlvHelper keyDataTlv = new TlvHelper(keyData);
-							// The stored entry links appID, key handle, the hashed final challenge
-							// from the key registration data and the AAID. Deregister and sign
-							// look registrations up by these.
+							// The stored entry links appID, key handle, the KeyID from the key
+							// registration data and the AAID. Deregister and sign look
+							// registrations up by these.
 							m_RegistrationData.Add(registerIn.appID,
 								registerRsp.GetBytes(TLV.TAG_KEYHANDLE, 0),
-								Utility.ToBase64UrlString(keyDataTlv.GetBytes(TLV.TAG_FINALCHALLENGE_HASH, 0)),
+								Utility.ToBase64UrlString(keyDataTlv.GetBytes(TLV.TAG_KEYID, 0)),
 								authenticator.AuthInfo.aaid);
 						}
 						else if (cmdStatusCode == CmdStatusCode.UAF_CMD_STATUS_USER_NOT_ENROLLED)
@@ -812,12 +812,12 @@ namespace FidoManager.Asm
 						else if (cmdStatusCode == CmdStatusCode.BAD_KEY_HANDLE)
 						{
 							m_Log.Debug("Authenticator could not verify: Need to search for another entry");
-							// The rejected registration is removed from the store, so the next
-							// lookup yields a different handle or none at all.
+							// The rejected registration is removed from the store, so the retry
+							// yields a different handle or none at all.
 							m_RegistrationData.Remove(registrationData?.KeyId, registrationData?.AppId);
 							bad_key_encountered = true;
 							repeat = true;
-							break;
+							continue;
 						}
 						else if (cmdStatusCode == CmdStatusCode.BAD_KEY_BLOB || cmdStatusCode == CmdStatusCode.RP_MR_SIGNER_NOT_IN_WHITELIST)
 						{

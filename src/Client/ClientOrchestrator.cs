@@ -623,6 +623,11 @@ namespace FidoManager.Client
             switch (uafMessage.GetOperation())
             {
                case Client.Operation.Reg:
+                  // A successful registration (OK) keeps its keys; the other results drop them.
+                  if (nResponseCode == (ushort)Uaf.UafStatusCode.OK)
+                  {
+                     break;
+                  }
                   Client.RegistrationResponse regResponse = JsonConvert.DeserializeObject<Client.RegistrationResponse[]>(uafMessage.uafProtocolMessage)[result];
                   foreach (Client.AuthenticatorRegistrationAssertion assertion in regResponse.assertions)
                   {

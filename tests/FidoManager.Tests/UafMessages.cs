@@ -44,5 +44,18 @@ namespace FidoManager.Tests
         {
             return Body(new { header = Header("Auth", upv), challenge = Challenge(), policy = AaidPolicy(aaid, keyId) });
         }
+
+        public static string Dereg(string aaid, string keyId)
+        {
+            return Body(new { header = Header("Dereg"), authenticators = new[] { new { aaid, keyID = keyId } } });
+        }
+
+        /// <summary>
+        /// A notify body: the response message the client answered and the server's result code.
+        /// </summary>
+        public static string Notify(string uafProtocolMessage, int code)
+        {
+            return JsonConvert.SerializeObject(new { uafProtocolMessage, additionalData = code });
+        }
     }
 }

@@ -35,7 +35,7 @@ namespace FidoManager.Uaf.Authnr
         public const ushort TAG_UAF_ASSERTION = Tag.TAG_AUTHENTICATOR_ASSERTION;
         public const ushort TAG_KEYREGISTRATION_DATA = Tag.TAG_UAFV1_KRD;
         public const ushort TAG_FINALCHALLENGE = Tag.TAG_FINAL_CHALLENGE;
-        public const ushort TAG_FINALCHALLENGE_HASH = Tag.TAG_FINAL_CHALLENGE;
+        public const ushort TAG_KEYID = Tag.TAG_KEYID;
 
         public const ushort TAG_EXTENSION = Tag.TAG_EXTENSION_1;
         public const ushort TAG_EXTENSION_OPTIONAL = Tag.TAG_EXTENSION_2;
