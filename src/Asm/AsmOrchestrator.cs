@@ -960,16 +960,63 @@ namespace FidoManager.Asm
 			return Uaf.Asm.StatusCode.UAF_ASM_STATUS_OK;
 		}
 
+		/// <summary>
+		/// List the registrations of the authenticator, one entry per appID with its keyIDs
+		/// </summary>
 		public Uaf.Asm.StatusCode GetRegistrations(ushort authenticatorIndex, out GetRegistrationsOut getRestriationsOut)
 		{
 			getRestriationsOut = new GetRegistrationsOut();
 
+			AuthenticatorMetaData authenticator = Authenticators.FirstOrDefault(x => x.AuthInfo.authenticatorIndex == authenticatorIndex);
+			if (authenticator == null || authenticator.AuthInfo == null)
+			{
+				m_Log.Debug($"Authenticator {authenticatorIndex} not found");
+				return Uaf.Asm.StatusCode.UAF_ASM_STATUS_AUTHENTICATOR_DISCONNECTED;
+			}
+
+			try
+			{
+				getRestriationsOut.appRegs = m_RegistrationData.GetByAaid(authenticator.AuthInfo.aaid)
+					.GroupBy(x => x.AppId)
+					.Select(app => new AppRegistration { appID = app.Key, keyIDs = app.Select(x => x.KeyId).ToArray() })
+					.ToArray();
+			}
+			finally
+			{
+				m_RegistrationData?.Unload();
+			}
+
 			return Uaf.Asm.StatusCode.UAF_ASM_STATUS_OK;
 		}
 
+		/// <summary>
+		/// Ask the authenticator to open its settings
+		/// </summary>
 		public Uaf.Asm.StatusCode OpenSettings(ushort authenticatorIndex)
 		{
-			throw new NotSupportedException();
+			if (!Authenticators.Any(x => x.AuthInfo.authenticatorIndex == authenticatorIndex))
+			{
+				m_Log.Debug($"Authenticator {authenticatorIndex} not found");
+				return Uaf.Asm.StatusCode.UAF_ASM_STATUS_AUTHENTICATOR_DISCONNECTED;
+			}
+
+			TlvHelper settingsCmd = new TlvHelper();
+			settingsCmd.AddByte(TLV.TAG_AUTH_INDEX, (byte)authenticatorIndex);  //** Mandatory Arg,
+
+			TlvHelper cmd = new TlvHelper();
+			cmd.Add(TLV.TAG_OPEN_SETTINGS_CMD, settingsCmd.ToBytes());
+
+			byte[] outBytes = m_FidoManager.SendUAFCommand(cmd.ToBytes());
+			if (outBytes == null)
+			{
+				m_Log.Debug("No response from FidoProvider");
+				return Uaf.Asm.StatusCode.UAF_ASM_STATUS_ERROR;
+			}
+
+			TlvHelper settingsRsp = new TlvHelper(outBytes, true);
+			CmdStatusCode cmdStatusCode = (CmdStatusCode)settingsRsp.GetUint16(TLV.TAG_STATUS_CODE, 0);
+			m_Log.Debug($"Open Settings Response: Status = {cmdStatusCode}");
+			return ToAsmStatusCode(cmdStatusCode);
 		}
 
 		/// <summary>

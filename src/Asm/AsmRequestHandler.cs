@@ -17,8 +17,8 @@ namespace FidoManager.Asm
         private static readonly ILog m_Log = LogManager.GetLogger(typeof(AsmRequestHandler));
 
         /// <summary>
-        /// Each handler is created once and reused, so its asmResp keeps values set by earlier
-        /// calls.
+        /// Each handler is created once; a request runs on a fresh instance of its type, so its
+        /// asmResp starts as an error.
         /// </summary>
         public AsmRequestHandler()
         {
@@ -51,7 +51,7 @@ namespace FidoManager.Asm
                     var requestType = m_RequestList.Find(x => x.RequestType.ToString() == requestData.requestType);
                     if (requestType != null)
                     {
-                        asmResponse = requestType.Execute(requestData.authenticatorIndex, requestData.args);
+                        asmResponse = ((IRequest)Activator.CreateInstance(requestType.GetType())).Execute(requestData.authenticatorIndex, requestData.args);
                     }
                     else
                     {

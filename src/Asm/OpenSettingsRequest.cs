@@ -20,8 +20,14 @@ namespace FidoManager.Asm
 
         public string Execute(UInt16 authenticatorIndex, string json)
         {
-            AsmOrchestrator.GetAsmCommunicator();
-            throw new System.NotImplementedException();
+            IAsmCommunicator asmCommunicator = AsmOrchestrator.GetAsmCommunicator();
+            // With no communicator the default error status is returned.
+            if (asmCommunicator != null)
+            {
+                asmResp.statusCode = asmCommunicator.OpenSettings(authenticatorIndex);
+            }
+
+            return (JsonConvert.SerializeObject(asmResp));
         }
     }
 }

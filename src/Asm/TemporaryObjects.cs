@@ -186,6 +186,15 @@ namespace FidoManager.Asm
 			return found;
 		}
 
+		/// <summary>
+		/// The registrations of an authenticator, copied out of the store.
+		/// </summary>
+		public List<RegistrationData> GetByAaid(string aaId)
+		{
+			Load();
+			return m_RegistrationList.Where(d => d.AAId == aaId).ToList();
+		}
+
 		public Boolean HasKeyId(string keyId)
 		{
 			Load();

@@ -11,6 +11,7 @@ namespace FidoManager.Uaf.Authnr
         public const ushort TAG_REGISTER_CMD = Tag.TAG_UAFV1_REGISTER_CMD;
         public const ushort TAG_SIGN_CMD = Tag.TAG_UAFV1_SIGN_CMD;
         public const ushort TAG_DEREGISTER_CMD = Tag.TAG_UAFV1_DEREGISTER_CMD;
+        public const ushort TAG_OPEN_SETTINGS_CMD = Tag.TAG_UAFV1_OPEN_SETTINGS_CMD;
         public const ushort TAG_CANCEL_CMD = Tag.TAG_UAF_INTEL_CANCEL_CMD;
 
         public const ushort TAG_STATUS_CODE = Tag.TAG_STATUS_CODE;
