@@ -21,9 +21,11 @@ namespace Intel.Ita
         HttpTransaction Create();
     }
 
+    /// <summary>
+    /// Names the sign-in of a guarded path; the agent needs no instance of it.
+    /// </summary>
     public interface IAuthTransactionFactory
     {
-        AuthenticationTransaction Create();
     }
 
     public class HttpTransactionFactory<T> : ITransactionFactory where T : HttpTransaction, new()
@@ -36,9 +38,5 @@ namespace Intel.Ita
 
     public class AuthTransactionFactory<T> : IAuthTransactionFactory where T : AuthenticationTransaction, new()
     {
-        public AuthenticationTransaction Create()
-        {
-            return new T();
-        }
     }
 }

@@ -27,7 +27,7 @@ namespace FidoManager.Tests
             Environment.SetEnvironmentVariable("ITA_PORT", FreePort().ToString());
             BackendUrl = "http://127.0.0.1:" + FreePort();
             Environment.SetEnvironmentVariable("PROVISIONING_BACKEND_URL", BackendUrl);
-            DataFolder = Path.Combine(Path.GetTempPath(), "fido-tests-" + Guid.NewGuid()) + Path.DirectorySeparatorChar;
+            DataFolder = NewFolder();
             Constants.ProgramDataDirectory = DataFolder;
 
             Backend = new ProvisioningBackend(BackendUrl);
@@ -43,6 +43,16 @@ namespace FidoManager.Tests
         public ProvisioningBackend Backend { get; }
         public UafManager Feature { get; }
         public object Handlers { get; } = new AsmWampCallHandlers();
+
+        /// <summary>
+        /// A new temporary folder, its path ending with a separator as the library's data folder does.
+        /// </summary>
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "fido-tests-" + Guid.NewGuid()) + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
 
         public static int FreePort()
         {

@@ -48,7 +48,7 @@ namespace FidoManager.Tests
             var backend = new ProvisioningBackend(url);
             try
             {
-                var provisioner = InFolder(NewFolder(), () => new FidoAppletProvisioner(url + APPLET_ENDPOINT, FidoAppletWrapper.FIDO_PROTOCOL.UAF));
+                var provisioner = InFolder(FeatureFixture.NewFolder(), () => new FidoAppletProvisioner(url + APPLET_ENDPOINT, FidoAppletWrapper.FIDO_PROTOCOL.UAF));
                 Assert.False(provisioner.Provision(10000));
                 Assert.Null(provisioner.BlobData);
 
@@ -66,7 +66,7 @@ namespace FidoManager.Tests
         [Fact]
         public void AStoredBlobTheDeviceRefusesStartsANewProvisioning()
         {
-            string folder = NewFolder();
+            string folder = FeatureFixture.NewFolder();
             File.WriteAllText(Path.Combine(folder, "FidoEnclave.blob"), "{\"SealedData\":\"" + Convert.ToBase64String(new byte[48]) + "\"}");
             var provisioner = InFolder(folder, () => new FidoBcaProvisioner(m_Feature.BackendUrl + ENCLAVE_ENDPOINT));
             var done = new ManualResetEventSlim();
@@ -82,7 +82,7 @@ namespace FidoManager.Tests
         [Fact]
         public void CertificateCheckReadsTheBlobLayout()
         {
-            var provisioner = InFolder(NewFolder(), () => new FidoAppletProvisioner(m_Feature.BackendUrl + APPLET_ENDPOINT, FidoAppletWrapper.FIDO_PROTOCOL.UAF));
+            var provisioner = InFolder(FeatureFixture.NewFolder(), () => new FidoAppletProvisioner(m_Feature.BackendUrl + APPLET_ENDPOINT, FidoAppletWrapper.FIDO_PROTOCOL.UAF));
             Assert.True(provisioner.Provision(10000));
             byte[] blob = Convert.FromBase64String(provisioner.BlobData.SealedData);
 
@@ -127,13 +127,6 @@ namespace FidoManager.Tests
                 Thread.Sleep(100);
             }
             return (string)JObject.Parse(File.ReadAllText(path))["SealedData"];
-        }
-
-        private static string NewFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "fido-tests-" + Guid.NewGuid()) + Path.DirectorySeparatorChar;
-            Directory.CreateDirectory(folder);
-            return folder;
         }
 
         /// <summary>
