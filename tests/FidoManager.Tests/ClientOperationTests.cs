@@ -1,6 +1,11 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using FidoManager.CS;
+using FidoManager.Uaf;
 using FidoManager.Uaf.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -105,6 +110,50 @@ namespace FidoManager.Tests
 
             Assert.Equal(0, (int)Authenticate(FINGERPRINT, assertion.KeyID)["errorCode"]);
             Assert.True(new BCAXInterface.FidoProvider().IsTokenValid(Provisioning.FidoBcaProvisioner.BlobData.SealedData));
+        }
+
+        [Fact]
+        public void AnUnacceptableAttestationNotifyDropsTheKeyAndProvisionsTheAppletAgain()
+        {
+            string blobPath = Path.Combine(m_Feature.DataFolder, Constants.UafBlobFileName);
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(blobPath), 10000));
+            string blob = File.ReadAllText(blobPath);
+            var answer = Register(FINGERPRINT, "y\n");
+            var assertion = Registration(answer).assertions[0];
+
+            Assert.Equal(0, Notify(answer, (int)UafStatusCode.UnacceptableAttestation));
+
+            Assert.Equal((int)ErrorCode.KEY_DISAPPEARED_PERMANENTLY, (int)Authenticate(FINGERPRINT, assertion.KeyID)["errorCode"]);
+            Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(blobPath) != blob, 10000));
+        }
+
+        [Fact]
+        public async Task SessionChangeCancelsARegistrationAtItsConsentQuestion()
+        {
+            TextWriter console = Console.Out;
+            var output = new StringWriter();
+            using (var lines = new AnonymousPipeServerStream(PipeDirection.Out))
+            using (var input = new StreamReader(new AnonymousPipeClientStream(PipeDirection.In, lines.ClientSafePipeHandle)))
+            {
+                Console.SetOut(output);
+                Console.SetIn(input);
+                lines.Write(Encoding.ASCII.GetBytes("y\n"));
+                var registration = Task.Run(() => FeatureFixture.PostJson(FidoUafServicer.PROCESSUAFOPERATION_EP, UafMessages.Reg(SILENT)));
+                try
+                {
+                    Assert.True(SpinWait.SpinUntil(() => output.ToString().Contains("silent authenticator"), 10000));
+                    m_Feature.Feature.SessionChange();
+
+                    Assert.Equal((int)ErrorCode.USER_CANCELLED, (int)(await registration)["errorCode"]);
+                }
+                finally
+                {
+                    // The closed question's read is still pending: give it a line and let one more question take it.
+                    lines.Write(Encoding.ASCII.GetBytes("n\n"));
+                    new CommonLib.UserConsent().FidoEula();
+                    Console.SetOut(console);
+                }
+            }
         }
 
         [Theory]
