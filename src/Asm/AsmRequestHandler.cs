@@ -32,7 +32,7 @@ namespace FidoManager.Asm
 
         /// <summary>
         /// Only version 1.0 requests are dispatched. An unknown type, another version, unparsable
-        /// JSON or a handler exception leaves asmResponse as an empty string.
+        /// JSON or a handler exception leaves asmResponse as the error response.
         /// </summary>
         public void ProcessRequest(string asmRequest, out string asmResponse)
         {
@@ -40,7 +40,7 @@ namespace FidoManager.Asm
             response.statusCode = Uaf.Asm.StatusCode.UAF_ASM_STATUS_ERROR;
             response.responseData = null;
             response.exts = null;
-            asmResponse = String.Empty;
+            asmResponse = JsonConvert.SerializeObject(response);
 
             try
             {

@@ -297,13 +297,13 @@ namespace FidoManager.Asm
 		{
 			try
 			{
-				// A non-empty cached list is reused without reading the file, and m_Filename is
-				// then left as it was, null after a Save or Unload.
+				// A non-empty cached list is reused without reading the file; m_Filename is set
+				// first, so a Save after a failed one writes to the file again.
+				m_Filename = Constants.ProgramDataDirectory + CreateUserFileName();
 				if (m_RegistrationList?.Count > 0)
 				{
 					return;
 				}
-				m_Filename = Constants.ProgramDataDirectory + CreateUserFileName();
 				if (System.IO.File.Exists(m_Filename))
 				{
 					m_RegistrationList.Clear();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 
 using log4net;
 
@@ -43,6 +44,10 @@ namespace FidoManager.Asm
 				// need to figure out what inner TLV is (while outer TLV is dealt with during second pass)
 				if (nested && i + length == tlv.Length)
 				{
+					if (i + BYTES_IN_TAG + BYTES_IN_LENGTH > tlv.Length)
+					{
+						throw new FormatException("Incorrect format in TLV (Incomplete header)");
+					}
 					tag = BitConverter.ToUInt16(tlv, i); i += BYTES_IN_TAG;
 					length = BitConverter.ToUInt16(tlv, i); i += BYTES_IN_LENGTH;
 
@@ -50,7 +55,7 @@ namespace FidoManager.Asm
 				}
 
 				// A zero length stores a null value rather than an empty array, so getters must
-				// check for null; ToBytes would throw on such an entry.
+				// check for null; ToBytes writes such an entry with length 0.
 				byte[] value = null;
 				if (length > 0)
 				{
@@ -193,7 +198,7 @@ namespace FidoManager.Asm
 			// Calculate size of entire structure
 			foreach (var kvp in m_Tlv)
 			{
-				foreach (var item in kvp.Value)
+				foreach (var item in kvp.Value.Select(v => v ?? new byte[0]))
 				{
 					resultSize += EntryHeader;
 					resultSize += item.Length;
@@ -206,7 +211,7 @@ namespace FidoManager.Asm
 			int bufferPos = 0;
 			foreach (var kvp in m_Tlv)
 			{
-				foreach (var item in kvp.Value)
+				foreach (var item in kvp.Value.Select(v => v ?? new byte[0]))
 				{
 					Array.Copy(BitConverter.GetBytes(kvp.Key), 0, result, bufferPos, BYTES_IN_TAG);
 					// The length field sits at offset BYTES_IN_LENGTH, which equals BYTES_IN_TAG

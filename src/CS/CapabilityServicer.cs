@@ -26,9 +26,9 @@ namespace FidoManager.CS
         }
 
         /// <summary>
-        /// Only the transition from NOT_CONNECTED to CONNECTED registers endpoints. A repeated
-        /// CONNECTED event does nothing, and a NOT_CONNECTED event leaves m_ConnectionState
-        /// unchanged.
+        /// A CONNECTED event registers the endpoints while they are not registered, so a failed
+        /// registration is tried again on the next one; a NOT_CONNECTED event leaves
+        /// m_ConnectionState unchanged.
         /// </summary>
         private void Ita_OnConnectionStateChange( ConnectionState state )
         {
@@ -43,9 +43,7 @@ namespace FidoManager.CS
             {
                 if( m_ConnectionState == ConnectionState.NOT_CONNECTED )
                 {
-                    // The state is set before registering, so a failed registration is not retried
-                    // on the next CONNECTED event.
-                    m_ConnectionState = state;
+                    // RegisterClientEndpoints sets CONNECTED only once all endpoints are registered.
                     RegisterClientEndpoints();
                 }
             }

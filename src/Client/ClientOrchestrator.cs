@@ -773,7 +773,7 @@ namespace FidoManager.Client
 
             if ((appId.Scheme == Uri.UriSchemeHttps) && Uri.Compare(appId, rpOrigin, UriComponents.HostAndPort, UriFormat.Unescaped, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
-               facetId = FacetIdFromUri(rpOrigin, true);
+               facetId = FacetIdFromUri(rpOrigin);
                return Uaf.Client.ErrorCode.NO_ERROR;
             }
 

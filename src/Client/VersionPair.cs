@@ -21,11 +21,11 @@ namespace FidoManager.Client
             int nRet = this.Upv.CompareTo(other.Upv);
             if (nRet == 0)
             {
-                // A pair with no AsmVersion ranks above any other pair of the same Upv, even
-                // another with a null AsmVersion.
+                // A pair with no AsmVersion ranks below a pair of the same Upv that has one, as
+                // Version ranks null, and equal to another with none.
                 if (this.AsmVersion == null)
                 {
-                    return 1;
+                    return other.AsmVersion == null ? 0 : -1;
                 }
                 return this.AsmVersion.CompareTo(other.AsmVersion);
             }

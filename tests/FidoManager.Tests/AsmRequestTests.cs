@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using FidoManager.Asm;
 using System.Net;
 using FidoManager.CS;
 using FidoManager.Uaf.Client;
@@ -54,10 +56,10 @@ namespace FidoManager.Tests
         }
 
         [Fact]
-        public void RequestsOfAnotherVersionOrTypeAnswerNothing()
+        public void RequestsOfAnotherVersionOrTypeAnswerAnError()
         {
-            Assert.Null(FeatureFixture.Asm("GetInfo", minor: 1));
-            Assert.Null(FeatureFixture.Asm("Reboot"));
+            Assert.Equal(1, (int)FeatureFixture.Asm("GetInfo", minor: 1)["statusCode"]);
+            Assert.Equal(1, (int)FeatureFixture.Asm("Reboot")["statusCode"]);
             Assert.Equal(11, (int)FeatureFixture.Asm("GetRegistrations", 7)["statusCode"]);
         }
 
@@ -80,6 +82,28 @@ namespace FidoManager.Tests
             var withoutContent = new { appID = m_AppId, finalChallenge = "challenge", transaction = new[] { new { contentType = "text/plain", content = "" } } };
             Assert.Equal(1, (int)FeatureFixture.Asm("Authenticate", 1, withoutContent)["statusCode"]);
             Assert.Equal(1, (int)FeatureFixture.Asm("Deregister", 1, new { keyID = "AAAA" })["statusCode"]);
+        }
+
+        [Fact]
+        public void TheRegistrationStoreWritesAgainAfterAFailedSave()
+        {
+            string dataFolder = Constants.ProgramDataDirectory;
+            // The store's folder does not exist yet, so the first save fails.
+            Constants.ProgramDataDirectory = FeatureFixture.NewFolder() + "later" + Path.DirectorySeparatorChar;
+            try
+            {
+                var store = new PersistentData();
+                store.Add(m_AppId, new byte[] { 1 }, "first", "8086#5016");
+                Directory.CreateDirectory(Constants.ProgramDataDirectory);
+                store.Add(m_AppId, new byte[] { 2 }, "second", "8086#5016");
+                store.Unload();
+
+                Assert.Equal(new[] { "first", "second" }, store.GetByAaid("8086#5016").Select(r => r.KeyId));
+            }
+            finally
+            {
+                Constants.ProgramDataDirectory = dataFolder;
+            }
         }
 
         private string Register(ushort index)

@@ -34,8 +34,11 @@ namespace FidoManager.Tests
         public void RegisterThenNotifyOkThenAuthenticateWithTheKeyId(string aaid, string consent, string upv)
         {
             var answer = Register(aaid, consent, upv);
-            var assertion = Registration(answer).assertions[0];
+            var registration = Registration(answer);
+            var assertion = registration.assertions[0];
             Assert.Equal(aaid, assertion.Aaid);
+            var finalChallenge = JObject.Parse(Encoding.UTF8.GetString(Utility.FromBase64UrlString(registration.fcParams)));
+            Assert.Equal(FeatureFixture.Origin, (string)finalChallenge["facetID"]);
             Assert.Equal(32, Utility.FromBase64UrlString(assertion.KeyID).Length);
 
             Assert.Equal(0, Notify(answer, 1200));
@@ -56,6 +59,9 @@ namespace FidoManager.Tests
 
             Assert.Equal(0, (int)answer["errorCode"]);
             Assert.Equal((int)ErrorCode.KEY_DISAPPEARED_PERMANENTLY, (int)Authenticate(FINGERPRINT, assertion.KeyID)["errorCode"]);
+
+            var longerKeyId = UafMessages.Dereg(FINGERPRINT, Utility.ToBase64UrlString(new byte[40]));
+            Assert.Equal(0, (int)FeatureFixture.PostJson(FidoUafServicer.CHECKPOLICY_EP, longerKeyId)["errorCode"]);
         }
 
         [Fact]

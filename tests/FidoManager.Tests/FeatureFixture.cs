@@ -103,8 +103,7 @@ namespace FidoManager.Tests
                 args = args == null ? null : JsonConvert.SerializeObject(args)
             });
             var answer = JArray.Parse(Post(AsmWampCallHandlers.ASM_PROCESS, JsonConvert.SerializeObject(new[] { request })).Body);
-            string response = (string)answer[0];
-            return string.IsNullOrEmpty(response) ? null : JObject.Parse(response);
+            return JObject.Parse((string)answer[0]);
         }
 
         public void WaitForDiscovery()

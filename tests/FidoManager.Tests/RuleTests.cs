@@ -32,6 +32,7 @@ namespace FidoManager.Tests
 
             Assert.Throws<FormatException>(() => new TlvHelper(new byte[] { 1, 2, 3 }));
             Assert.Throws<FormatException>(() => new TlvHelper(new byte[] { 1, 2, 9, 0, 5 }));
+            Assert.Equal(new byte[] { 1, 2, 0, 0 }, new TlvHelper(new byte[] { 1, 2, 0, 0 }).ToBytes());
         }
 
         [Fact]
@@ -50,7 +51,9 @@ namespace FidoManager.Tests
             Assert.Equal(Operation.Reg, Message(UafMessages.Reg("8086#5016")).GetOperation());
             Assert.Equal(Operation.Invalid, Message(UafMessages.Body(new { header = UafMessages.Header("Reg") }, new { header = UafMessages.Header("Reg") })).GetOperation());
             Assert.Equal(Operation.Invalid, Message(UafMessages.Body(new { header = UafMessages.Header("Reg") }, new { header = UafMessages.Header("Auth", "1.3") })).GetOperation());
-            Assert.Equal(Operation.Invalid, Message(UafMessages.Body(new { header = UafMessages.Header("Auth"), username = "alice" })).GetOperation());
+            var disguised = Message(UafMessages.Body(new { header = UafMessages.Header("Auth"), username = "alice" }));
+            Assert.Equal(Operation.Invalid, disguised.GetOperation());
+            Assert.Equal(Operation.Invalid, disguised.GetOperation());
             Assert.Equal(Operation.Invalid, Message(UafMessages.Body(new { header = UafMessages.Header("Delete") })).GetOperation());
         }
 
@@ -64,6 +67,9 @@ namespace FidoManager.Tests
             var newer = Message(UafMessages.Body(new { header = UafMessages.Header("Reg", "1.1") }));
             Assert.Equal(ErrorCode.UNSUPPORTED_VERSION, newer.VersionNegotiatedMessage(out _));
             Assert.Equal(ErrorCode.PROTOCOL_ERROR, Message(UafMessages.Body()).VersionNegotiatedMessage(out _));
+
+            var withoutAsmVersion = new Client.VersionPair { Upv = Uaf.Version.VERSION_1_0 };
+            Assert.Equal(0, withoutAsmVersion.CompareTo(withoutAsmVersion));
         }
 
         [Fact]
@@ -83,6 +89,9 @@ namespace FidoManager.Tests
                 disallowed = new List<MatchCriteria> { new MatchCriteria { aaid = new List<string> { "8086#5016" } } }
             };
             Assert.Null(Match(disallowed));
+
+            var byVendor = JsonConvert.DeserializeObject<Policy>("{'accepted':[[{'aaid':['8086#5002']}],[{'aaid':['8086#5016']}]],'disallowed':[{'vendorID':'8086'}]}");
+            Assert.Null(Match(byVendor));
         }
 
         private static MatchCriteria[][] Accepted(MatchCriteria criteria)

@@ -25,9 +25,8 @@ namespace FidoManager.Uaf.Client
                 {
                     if (!Utility.IsValidBase64UrlString(keyID)) return false;
                     byte[] keyIDBytes = Utility.FromBase64UrlString(keyID);
-                    // Taken together these bounds let only a key ID that decodes to exactly 32
-                    // bytes pass.
-                    if (keyIDBytes.Length < 32 || keyIDBytes.Length > 2048 || keyIDBytes.Length > 32) return false;
+                    // Key IDs must decode to between 32 and 2048 bytes.
+                    if (keyIDBytes.Length < 32 || keyIDBytes.Length > 2048) return false;
                 }
                 if (String.IsNullOrWhiteSpace(aaid) == false)
                 {

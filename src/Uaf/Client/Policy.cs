@@ -423,8 +423,8 @@ namespace FidoManager.Uaf.Client
         }
 
         /// <summary>
-        /// Each disallowed criterion removes at most one list entry, the first match; duplicates of
-        /// the same authenticator stay in.
+        /// Each disallowed criterion removes every list entry it matches, duplicates of the same
+        /// authenticator included.
         /// </summary>
         private void ApplyDisallowedPolicy( ref List<AuthenticatorMetaData > matchingAuthenticatorList )
         {
@@ -435,7 +435,7 @@ namespace FidoManager.Uaf.Client
                     m_Log.Debug(String.Format("Checking disallowed Criteria {0}", doAuth.ToString()));
                     //same as above, but this is saying literally to disallow.
 
-                    AuthenticatorMetaData removeAuth = matchingAuthenticatorList.FirstOrDefault(
+                    foreach (AuthenticatorMetaData removeAuth in matchingAuthenticatorList.Where(
                     auth => (MatchesAaid(auth, doAuth) && MatchesVendorID(auth, doAuth)) ?
                         ((doAuth.keyIDs != null) ? auth.HasKeyIds(doAuth.keyIDs) : true) &&
                         MatchesUserVerification(auth, doAuth) &&
@@ -449,8 +449,7 @@ namespace FidoManager.Uaf.Client
                         MatchesExtensisons(auth, doAuth) &&
                         MatchesAuthenticatorVersion(auth, doAuth)
                         : false
-                    );
-                    if (removeAuth != null)
+                    ).ToList())
                     {
                         m_Log.Debug(String.Format("Disallowed : Removing {0}", removeAuth.ToString()));
                         matchingAuthenticatorList.Remove(removeAuth);

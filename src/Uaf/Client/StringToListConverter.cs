@@ -19,8 +19,8 @@ namespace FidoManager.Uaf.Client
 
         /// <summary>
         /// A JSON array becomes a List&lt;string&gt; of each element's text, with null elements
-        /// kept as null. A JSON null gives null. Any other token with a non-null value throws
-        /// InvalidOperationException.
+        /// kept as null. A JSON string gives a list of that one string, a JSON null gives null. Any
+        /// other token with a non-null value throws InvalidOperationException.
         /// </summary>
         public override object ReadJson(JsonReader reader, Type objectType,
                                         object existingValue, JsonSerializer serializer)
@@ -37,6 +37,11 @@ namespace FidoManager.Uaf.Client
                     reader.Read();
                 }
                 return elements;
+            }
+
+            if (reader.TokenType == JsonToken.String)
+            {
+                return new List<string> { (string)reader.Value };
             }
 
             if (reader.Value == null)

@@ -79,6 +79,7 @@ namespace FidoManager.Uaf.Client
                     if (m_Operation == Operation.Auth.ToString() && uafProtocolMessage.Contains("username"))
                     {
                         m_Log.Debug("This is a Registration request disguised as Authentication operation.");
+                        m_Operation = null;
                         return false;
                     }
 
@@ -94,8 +95,8 @@ namespace FidoManager.Uaf.Client
         }
 
         /// <summary>
-        /// The first call runs the well-formed check, which caches the operation. Later calls only
-        /// compare the cached string.
+        /// The first call runs the well-formed check, which caches the operation; an Auth message
+        /// it rejects caches none. Later calls only compare the cached string.
         /// </summary>
         internal Operation GetOperation()
         {
