@@ -168,9 +168,9 @@ namespace FidoManager.Asm
 		/// <returns></returns>
 		public Uaf.Asm.StatusCode GetInfo(out GetInfoOut getInfoOut)
 		{
-			// Once any authenticator has been discovered, later calls return the cached result
-			// without querying the hardware again.
-			if (Authenticators != null && Authenticators.Count != 0)
+			// Once discovery has completed with any authenticator, later calls return the cached
+			// result without querying the hardware again.
+			if (m_GetInfoOut != null && Authenticators != null && Authenticators.Count != 0)
 			{
 				m_Log.DebugFormat("using cached GetInfoOut");
 				getInfoOut = m_GetInfoOut;
@@ -220,7 +220,7 @@ namespace FidoManager.Asm
 							authInfo.authenticatorIndex = getInfoRspData.GetByte(TLV.TAG_AUTH_INDEX, 0);
 
 							authInfo.aaid = getInfoRspData.GetString(TLV.TAG_AAID, 0);
-							authInfo.aaid?.ToUpper();
+							authInfo.aaid = authInfo.aaid?.ToUpper();
 								
 							m_Log.Debug($"Authenticator: Index = {authInfo.authenticatorIndex}"
 										+ $" AAID is {authInfo.aaid}");
@@ -793,7 +793,7 @@ namespace FidoManager.Asm
 							byte[] assert = signRsp.GetBytes(TLV.TAG_UAF_ASSERTION, 0);
 							if (assert == null)
 							{
-								continue;
+								return Uaf.Asm.StatusCode.UAF_ASM_STATUS_ERROR;
 							}
 
 							authOut.assertion = Utility.ToBase64UrlString(assert);

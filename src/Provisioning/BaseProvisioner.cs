@@ -539,6 +539,12 @@ namespace FidoManager.Provisioning
                     ProvisioningTimer.Interval = asyncDelay;
                     ProvisioningTimer.Start();
                 }
+                else if (restartedAsync)
+                {
+                    // The stopped retry is not needed any more, so its handler goes with it.
+                    ProvisioningTimer.Elapsed -= ProvisioningTimer_Elapsed_NoNetwork;
+                    ProvisioningTimer.Elapsed -= ProvisioningTimer_Elapsed_ProvisioningFailure;
+                }
 
                 ProvisioningOnDemandPending = false;
                 return IsProvisioningComplete();

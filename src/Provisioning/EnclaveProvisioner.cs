@@ -85,20 +85,21 @@ namespace FidoManager.Provisioning
         protected override Task StartProvisioningAsync(bool sync = false)
         {
             SgxProvider sigmaProvider;
-            FactorManager factorManager;
+            FactorManager factorManager = null;
 
             // we initialize it again here since if attestation expires they will need to refresh attestation.
             try
             {
                 // A new FactorManager and SgxProvider are created on every run, so that a
                 // refreshed attestation is picked up. Both are disposed in the finally block
-                // below.
+                // below, or the FactorManager here when no provider can be had.
                 factorManager = new FactorManager();
                 sigmaProvider = factorManager.GetDefaultSgxProvider();
             }
             catch (Exception ex)
             {
                 m_Log.Error("EXCEPTION While creating Sgx Provider", ex);
+                factorManager?.Dispose();
                 OnProvisioningComplete?.Invoke(false);
                 // When setup fails, subscribers get false, but the base class never sees
                 // ProvisioningStart or ProvisioningComplete.

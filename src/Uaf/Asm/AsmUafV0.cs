@@ -199,11 +199,7 @@ namespace FidoManager.Uaf.Asm
         public const ushort AUTHENTICATOR_SECOND_FACTOR = 0x01;
         public const ushort AUTHENTICATOR_ROAMING = 0x02;
         public const ushort AUTHENTICATOR_STORES_KEY_HANDLES = 0x04;
-        /// <summary>
-        /// The enrollment UI and settings UI flags share the value 0x10, so a bit test cannot tell
-        /// them apart.
-        /// </summary>
-        public const ushort AUTHENTICATOR_BUILTIN_ENROLLMENT_UI = 0x10;
+        public const ushort AUTHENTICATOR_BUILTIN_ENROLLMENT_UI = 0x08;
         public const ushort AUTHENTICATOR_BUILTIN_SETTINGS_UI = 0x10;
         public const ushort AUTHENTICATOR_EXPECTS_TAG_APPID = 0x20;
         public const ushort AUTHENTICATOR_USER_ENROLLED_ = 0x0040;

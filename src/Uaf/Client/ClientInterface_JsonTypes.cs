@@ -231,9 +231,7 @@ namespace FidoManager.Uaf.Client
                 for (var i = 0; i < this.vendorID.Count; i++)
                 {
                     var vid = this.vendorID[i];
-                    // A null vendorID entry throws here, unlike aaid entries, which are checked
-                    // for null first.
-                    if (vid.Length != 4 || vid.All(c => "0123456789abcdefABCDEF".Contains(c)) == false)
+                    if (vid == null || vid.Length != 4 || vid.All(c => "0123456789abcdefABCDEF".Contains(c)) == false)
                         return false;
 
                     this.vendorID[i] = vid.ToUpper();
