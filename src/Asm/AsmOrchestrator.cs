@@ -408,7 +408,7 @@ namespace FidoManager.Asm
 					return Uaf.Asm.StatusCode.UAF_ASM_STATUS_AUTHENTICATOR_DISCONNECTED;
 				}
 				AuthenticatorInfo authInfo = authenticator.AuthInfo;
-				byte[] accessToken = ConstructKeyHandleAccesToken(registerIn.appID, null);
+				byte[] accessToken = ConstructKeyHandleAccessToken(registerIn.appID, null);
 				SHA256 sha256 = SHA256.Create();
 				// The final challenge is sent as its SHA-256 digest of the UTF-8 text, always 32
 				// bytes whatever its length.
@@ -649,7 +649,7 @@ namespace FidoManager.Asm
 					return Uaf.Asm.StatusCode.UAF_ASM_STATUS_AUTHENTICATOR_DISCONNECTED;
 				}
 
-				byte[] accessToken = ConstructKeyHandleAccesToken(authIn.appID, null);
+				byte[] accessToken = ConstructKeyHandleAccessToken(authIn.appID, null);
 				SHA256 sha256 = SHA256.Create();
 				byte[] finalChallHash = sha256.ComputeHash(Encoding.UTF8.GetBytes(authIn.finalChallenge));
 
@@ -694,8 +694,8 @@ namespace FidoManager.Asm
 					RegistrationData registrationData = null;
 					// The flag is true only when the caller supplied key IDs. The handle is then
 					// looked up from those IDs instead of taking the most recent registration.
-					var allowEmptyKeyId = authIn.keyIDs != null && authIn.keyIDs.Count > 0;
-					if (allowEmptyKeyId)
+					var keyIdsGiven = authIn.keyIDs != null && authIn.keyIDs.Count > 0;
+					if (keyIdsGiven)
 					{
 						// For a roaming authenticator no key handle tag is added, so it has to
 						// find its own key.
@@ -963,9 +963,9 @@ namespace FidoManager.Asm
 		/// <summary>
 		/// List the registrations of the authenticator, one entry per appID with its keyIDs
 		/// </summary>
-		public Uaf.Asm.StatusCode GetRegistrations(ushort authenticatorIndex, out GetRegistrationsOut getRestriationsOut)
+		public Uaf.Asm.StatusCode GetRegistrations(ushort authenticatorIndex, out GetRegistrationsOut getRegistrationsOut)
 		{
-			getRestriationsOut = new GetRegistrationsOut();
+			getRegistrationsOut = new GetRegistrationsOut();
 
 			AuthenticatorMetaData authenticator = Authenticators.FirstOrDefault(x => x.AuthInfo.authenticatorIndex == authenticatorIndex);
 			if (authenticator == null || authenticator.AuthInfo == null)
@@ -976,7 +976,7 @@ namespace FidoManager.Asm
 
 			try
 			{
-				getRestriationsOut.appRegs = m_RegistrationData.GetByAaid(authenticator.AuthInfo.aaid)
+				getRegistrationsOut.appRegs = m_RegistrationData.GetByAaid(authenticator.AuthInfo.aaid)
 					.GroupBy(x => x.AppId)
 					.Select(app => new AppRegistration { appID = app.Key, keyIDs = app.Select(x => x.KeyId).ToArray() })
 					.ToArray();
@@ -1167,7 +1167,7 @@ namespace FidoManager.Asm
 		/// <param name="appID"></param>
 		/// <param name="callerID"></param>
 		/// <returns>AccessToken</returns>
-		private static byte[] ConstructKeyHandleAccesToken(string appID, string callerID)
+		private static byte[] ConstructKeyHandleAccessToken(string appID, string callerID)
 		{
 			SHA256 sha256 = SHA256.Create();
 

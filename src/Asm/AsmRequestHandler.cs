@@ -48,10 +48,10 @@ namespace FidoManager.Asm
                 if (requestData?.asmVersion.major == 1 && requestData.asmVersion.minor == 0)
                 {
                     // Exact, case-sensitive match against the enum member name.
-                    var requestType = m_RequestList.Find(x => x.RequestType.ToString() == requestData.requestType);
-                    if (requestType != null)
+                    var request = m_RequestList.Find(x => x.RequestType.ToString() == requestData.requestType);
+                    if (request != null)
                     {
-                        asmResponse = ((IRequest)Activator.CreateInstance(requestType.GetType())).Execute(requestData.authenticatorIndex, requestData.args);
+                        asmResponse = ((IRequest)Activator.CreateInstance(request.GetType())).Execute(requestData.authenticatorIndex, requestData.args);
                     }
                     else
                     {

@@ -54,9 +54,9 @@ namespace FidoManager.Asm
         /// This method is used by FidoUafClient to get Local Registrations
         /// </summary>
         /// <param name="authenticatorIndex">authenticator index provided by Authenticator from GetInfo response</param>
-        /// <param name="getRestriationsOut">A Container to send the Registration Information to the RP</param>
+        /// <param name="getRegistrationsOut">A Container to send the Registration Information to the RP</param>
         /// <returns>result is 0 on success or some error code on failuere.</returns>
-        StatusCode GetRegistrations(ushort authenticatorIndex, out GetRegistrationsOut getRestriationsOut);
+        StatusCode GetRegistrations(ushort authenticatorIndex, out GetRegistrationsOut getRegistrationsOut);
 
         /// <summary>
         /// This method is used by FidoUafClient to Open Settings

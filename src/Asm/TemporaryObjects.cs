@@ -261,8 +261,8 @@ namespace FidoManager.Asm
 		/// </summary>
 		string CreateUserFileName()
 		{
-			string file = new Win32Bridge.Identity().GetCurrentUserSidString();
-			var byteSid = System.Text.Encoding.ASCII.GetBytes(file);
+			string sid = new Win32Bridge.Identity().GetCurrentUserSidString();
+			var byteSid = System.Text.Encoding.ASCII.GetBytes(sid);
 			var hashSid = System.Security.Cryptography.SHA256.Create().ComputeHash(byteSid);
 			var stringSid = new System.Text.StringBuilder();
 			for (int k = 0; k < hashSid.Length; k++)

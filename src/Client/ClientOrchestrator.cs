@@ -64,14 +64,14 @@ namespace FidoManager.Client
       public List<VersionPair> FC_Version_Set { get; set; }
       public Client.ErrorCode Discover(out Client.DiscoveryData discoveryData)
       {
-         Client.DiscoveryData myDiscoveyData = new Client.DiscoveryData()
+         Client.DiscoveryData myDiscoveryData = new Client.DiscoveryData()
          {
             supportedUAFVersions = new Uaf.Version[]{ Uaf.Version.VERSION_1_3, Uaf.Version.VERSION_1_0},
             clientVendor = "Intel",
             clientVersion = Uaf.Version.VERSION_1_0,
             availableAuthenticators = null
          };
-         discoveryData = myDiscoveyData;
+         discoveryData = myDiscoveryData;
          Client.ErrorCode symRet = Client.ErrorCode.UNKNOWN;
          try
          {
@@ -97,7 +97,7 @@ namespace FidoManager.Client
 
                m_Log.Debug(string.Format("GetInfoOut has {0} Authenticators ", asmGetInfoOut.Authenticators.Count));
 
-               myDiscoveyData.availableAuthenticators = new Client.Authenticator[asmGetInfoOut.Authenticators.Count];
+               myDiscoveryData.availableAuthenticators = new Client.Authenticator[asmGetInfoOut.Authenticators.Count];
 
                uint index = 0;
                foreach (Uaf.Asm.AuthenticatorInfo authenticatorInfo in asmGetInfoOut.Authenticators)
@@ -105,7 +105,7 @@ namespace FidoManager.Client
                   //support version 1.0 for auths to be discoverd as we do support 1.3
                   m_Log.Debug(string.Format("Adding Authenticator AAID {0} to DiscoveryData ", authenticatorInfo.aaid));
 
-                  myDiscoveyData.availableAuthenticators[index] = new Client.Authenticator
+                  myDiscoveryData.availableAuthenticators[index] = new Client.Authenticator
                   {
                      title = authenticatorInfo.title,
                      aaid = authenticatorInfo.aaid,
@@ -782,7 +782,7 @@ namespace FidoManager.Client
             if (appId.Scheme == Uri.UriSchemeHttps)
             {
                //Initiate async call to RP getting trust facet list
-               var getTrustedFacets = GetTurstedFacetsFromRP(appId);
+               var getTrustedFacets = GetTrustedFacetsFromRP(appId);
 
 
                if ((getTrustedFacets != null) && (getTrustedFacets.Result != null))
@@ -855,7 +855,7 @@ namespace FidoManager.Client
          return facetId;
       }
 
-      static async private System.Threading.Tasks.Task<string> GetTurstedFacetsFromRP(Uri endpoint)
+      static async private System.Threading.Tasks.Task<string> GetTrustedFacetsFromRP(Uri endpoint)
       {
          var taskHandler = new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false };
          var httpRequest = new System.Net.Http.HttpClient(taskHandler);
@@ -882,10 +882,10 @@ namespace FidoManager.Client
             else if (response != null && (int)response.StatusCode >= 300 && (int)response.StatusCode < 400)
             {
                // Check if the redirect is authorized
-               IEnumerable<string> headerFirstTimeUse;
-               response.Headers.TryGetValues("FIDO-AppID-Redirect-Authorized", out headerFirstTimeUse);
+               IEnumerable<string> redirectAuthorizedValues;
+               response.Headers.TryGetValues("FIDO-AppID-Redirect-Authorized", out redirectAuthorizedValues);
 
-               redirectAuthorized = (headerFirstTimeUse?.ElementAt(0)?.ToLower() == "true");
+               redirectAuthorized = (redirectAuthorizedValues?.ElementAt(0)?.ToLower() == "true");
                if ((redirectAuthorized == true) && (response.Headers.Location != null))
                {
                   // Get the location to /redirect

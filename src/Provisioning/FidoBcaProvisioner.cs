@@ -79,13 +79,13 @@ namespace FidoManager.Provisioning
         
         protected override Task StartProvisioningTask(bool sync = false)
         {
-            FidoProvider m_provider = null;
+            FidoProvider provider = null;
 
             try
             {
                 // If provider construction fails, listeners hear false directly. ProvisioningStart
                 // and ProvisioningComplete are never called in that case.
-                m_provider = new FidoProvider();
+                provider = new FidoProvider();
             }
             catch (Exception e)
             {
@@ -126,7 +126,7 @@ namespace FidoManager.Provisioning
                     string serverPublicKey = serverSecretKeyInfo.publicKey;                    
                     m_Log.Debug("Got the secret key.");
                                 
-                    string S1 = m_provider.GetS1(serverPublicKey);
+                    string S1 = provider.GetS1(serverPublicKey);
                     if (S1 == null)
                     {
                         m_Log.Error("FAILED to get S1");
@@ -145,7 +145,7 @@ namespace FidoManager.Provisioning
                     m_Log.Debug("Got the S2.");
 
 
-                    string S3 = m_provider.GetS3(sigmaResponse.data);
+                    string S3 = provider.GetS3(sigmaResponse.data);
                     if (String.IsNullOrEmpty(S3))
                     {
                         m_Log.Error("FAILED to get S3");
@@ -167,7 +167,7 @@ namespace FidoManager.Provisioning
                     }
                     m_Log.Debug("Got the S4.");
 
-                    string sealedData = m_provider.GetSealedData( sigmaResponse.data );
+                    string sealedData = provider.GetSealedData( sigmaResponse.data );
 
                     if (sealedData != null && sealedData.Length > 0)
                     {
@@ -206,7 +206,7 @@ namespace FidoManager.Provisioning
                 finally
                 {
                     // close enclave
-                    m_provider.Dispose();
+                    provider.Dispose();
 
                     ProvisioningComplete(startStatus, provisioningSuccessful, sync);
 

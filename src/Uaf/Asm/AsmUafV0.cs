@@ -202,7 +202,7 @@ namespace FidoManager.Uaf.Asm
         public const ushort AUTHENTICATOR_BUILTIN_ENROLLMENT_UI = 0x08;
         public const ushort AUTHENTICATOR_BUILTIN_SETTINGS_UI = 0x10;
         public const ushort AUTHENTICATOR_EXPECTS_TAG_APPID = 0x20;
-        public const ushort AUTHENTICATOR_USER_ENROLLED_ = 0x0040;
+        public const ushort AUTHENTICATOR_USER_ENROLLED = 0x0040;
 
 
         public const ushort UAF_ALG_SIGN_SECP256R1_ECDSA_SHA256_RAW = 0x0001;

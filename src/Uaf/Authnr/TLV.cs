@@ -52,6 +52,6 @@ namespace FidoManager.Uaf.Authnr
         public const ushort SECOND_FACTOR = Tag.AUTHENTICATOR_SECOND_FACTOR;
         public const ushort ROAMING = Tag.AUTHENTICATOR_ROAMING;
         public const ushort HAS_SETTINGS = Tag.AUTHENTICATOR_BUILTIN_SETTINGS_UI;
-        public const ushort REQUIRES_ENROLLMENT = Tag.AUTHENTICATOR_USER_ENROLLED_;
+        public const ushort REQUIRES_ENROLLMENT = Tag.AUTHENTICATOR_USER_ENROLLED;
     }
 }

@@ -50,9 +50,9 @@ namespace FidoManager.Uaf.Client
             // instead of throwing.
             if (disallowed?.Count > 0)
             {
-                foreach (var do_item in disallowed)
+                foreach (var criteria in disallowed)
                 {
-                    if (do_item.IsWellFormed() == false)
+                    if (criteria.IsWellFormed() == false)
                     {
                         return false;
                     }
@@ -232,7 +232,7 @@ namespace FidoManager.Uaf.Client
             }
         }
 
-        private bool MatchesExtensisons(AuthenticatorMetaData auth, MatchCriteria m)
+        private bool MatchesExtensions(AuthenticatorMetaData auth, MatchCriteria m)
         {
             if (m.exts == null)
             {
@@ -247,10 +247,10 @@ namespace FidoManager.Uaf.Client
         }
 
         /// <summary>
-        /// Unlike MatchesExtensisons, this defers to the authenticator's own check of the whole
+        /// Unlike MatchesExtensions, this defers to the authenticator's own check of the whole
         /// extension array.
         /// </summary>
-        private bool MatchesKnownExtensisons(AuthenticatorMetaData auth, MatchCriteria m)
+        private bool MatchesKnownExtensions(AuthenticatorMetaData auth, MatchCriteria m)
         {
             if (m.exts == null)
             {
@@ -340,7 +340,7 @@ namespace FidoManager.Uaf.Client
                         {
                             matchFound = allAuthenticators.FirstOrDefault(auth => MatchesAaid(auth, criteria) &&
                                     MatchesAttachmentHint(auth, criteria) &&
-                                    MatchesKnownExtensisons(auth, criteria));
+                                    MatchesKnownExtensions(auth, criteria));
                             if (matchFound != null)
                             {
                                 m_Log.Debug(String.Format("Match Found: {0}", matchFound.ToString()));
@@ -361,7 +361,7 @@ namespace FidoManager.Uaf.Client
                                     MatchesAttachmentHint(auth, criteria) &&
                                     MatchesTcDisplay(auth, criteria) &&
                                     MatchesAttestationTypes(auth, criteria) &&
-                                    MatchesKnownExtensisons(auth, criteria) &&
+                                    MatchesKnownExtensions(auth, criteria) &&
                                     MatchesAuthenticatorVersion(auth, criteria)
                             );
 
@@ -430,24 +430,24 @@ namespace FidoManager.Uaf.Client
         {
             if (this.disallowed?.Count > 0 && matchingAuthenticatorList.Count > 0)
             {
-                foreach (var doAuth in this.disallowed)
+                foreach (var criteria in this.disallowed)
                 {
-                    m_Log.Debug(String.Format("Checking disallowed Criteria {0}", doAuth.ToString()));
+                    m_Log.Debug(String.Format("Checking disallowed Criteria {0}", criteria.ToString()));
                     //same as above, but this is saying literally to disallow.
 
                     foreach (AuthenticatorMetaData removeAuth in matchingAuthenticatorList.Where(
-                    auth => (MatchesAaid(auth, doAuth) && MatchesVendorID(auth, doAuth)) ?
-                        ((doAuth.keyIDs != null) ? auth.HasKeyIds(doAuth.keyIDs) : true) &&
-                        MatchesUserVerification(auth, doAuth) &&
-                        MatchesKeyProtection(auth, doAuth) &&
-                        MatchesMatcherProtection(auth, doAuth) &&
-                        MatchesAttachmentHint(auth, doAuth) &&
-                        MatchesTcDisplay(auth, doAuth) &&
-                        MatchesAuthenticationAlgorithms(auth, doAuth) &&
-                        MatchesAssertionSchemes(auth, doAuth) &&
-                        MatchesAttestationTypes(auth, doAuth) &&
-                        MatchesExtensisons(auth, doAuth) &&
-                        MatchesAuthenticatorVersion(auth, doAuth)
+                    auth => (MatchesAaid(auth, criteria) && MatchesVendorID(auth, criteria)) ?
+                        ((criteria.keyIDs != null) ? auth.HasKeyIds(criteria.keyIDs) : true) &&
+                        MatchesUserVerification(auth, criteria) &&
+                        MatchesKeyProtection(auth, criteria) &&
+                        MatchesMatcherProtection(auth, criteria) &&
+                        MatchesAttachmentHint(auth, criteria) &&
+                        MatchesTcDisplay(auth, criteria) &&
+                        MatchesAuthenticationAlgorithms(auth, criteria) &&
+                        MatchesAssertionSchemes(auth, criteria) &&
+                        MatchesAttestationTypes(auth, criteria) &&
+                        MatchesExtensions(auth, criteria) &&
+                        MatchesAuthenticatorVersion(auth, criteria)
                         : false
                     ).ToList())
                     {

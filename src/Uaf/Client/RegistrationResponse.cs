@@ -104,19 +104,19 @@ namespace FidoManager.Uaf.Client
             try
             {
                 TlvHelper tlvObj = new TlvHelper(Utility.FromBase64UrlString(assertion), true);
-                byte[] authAssertion;
+                byte[] keyRegistrationData;
                 // Exactly one key registration data block is expected; none or several leave both
                 // values unset.
                 if (tlvObj.GetTagCount(TAG_KEY_REGISTRATION_DATA) == 1)
                 {
-                    authAssertion = tlvObj.GetBytes(TAG_KEY_REGISTRATION_DATA, 0);
+                    keyRegistrationData = tlvObj.GetBytes(TAG_KEY_REGISTRATION_DATA, 0);
                 }
                 else
                 {
                     m_Log.Debug("Unknown TLV from assertion Data");
                     return;
                 }
-                TlvHelper tlvObjAssertion = new TlvHelper(authAssertion, false);
+                TlvHelper tlvObjAssertion = new TlvHelper(keyRegistrationData, false);
                 m_AAID = tlvObjAssertion.GetString(TAG_AAID, 0);
                 // A missing AAID or KEYID tag ends up in the catch below, so the AAID may already
                 // be set while KeyID stays null.
