@@ -1182,7 +1182,7 @@ namespace FidoManager.Asm
 				.Concat(Encoding.ASCII.GetBytes(callerUserID))
 				.ToArray();
 
-			return sha256.ComputeHash(tokenBytes.ToArray());
+			return sha256.ComputeHash(tokenBytes);
 		}
 
 		/// <summary>

@@ -63,7 +63,7 @@ namespace FidoManager.Asm
 
         internal bool IsFingerPrintAuthenticator()
         {
-            return "8086#5016" == AuthInfo.aaid ? true : false;
+            return "8086#5016" == AuthInfo.aaid;
         }
 
         internal bool IsAppletBased()

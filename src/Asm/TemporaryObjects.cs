@@ -165,25 +165,23 @@ namespace FidoManager.Asm
 
 			// LastOrDefault picks the most recently appended matching entry, since Add always
 			// appends.
-			RegistrationData found = m_RegistrationList.LastOrDefault(d =>
+			return m_RegistrationList.LastOrDefault(d =>
 			{
 				return (d.AppId == authIn.appID)
 				&& authIn.keyIDs.Any(kId => kId == d.KeyId);
 			});
-			return found;
 		}
 
 
 		public RegistrationData GetMostRecentKeyHandle(string appId, string aaId)
 		{
 			Load();
-			RegistrationData found = m_RegistrationList.LastOrDefault(d =>
+			return m_RegistrationList.LastOrDefault(d =>
 			{
 				return d.AppId == appId
 					&& d.AAId == aaId
 					;
 			});
-			return found;
 		}
 
 		/// <summary>
@@ -199,35 +197,31 @@ namespace FidoManager.Asm
 		{
 			Load();
 
-			bool result = m_RegistrationList.Any(d =>
+			return m_RegistrationList.Any(d =>
 			{
 				return keyId == d.KeyId;
 			});
-
-			return result;
 		}
 
 		public bool HasAaid(string aaid)
 		{
 			Load();
 
-			Boolean result = m_RegistrationList.Any(d =>
+			return m_RegistrationList.Any(d =>
 			{
 				return aaid == d.AAId;
 			});
-			return result;
 		}
 
 		public bool HasAaidAppId(string aaid, string appid)
 		{
 			Load();
 
-			Boolean result = m_RegistrationList.Any(d =>
+			return m_RegistrationList.Any(d =>
 			{
 				return aaid == d.AAId &&
 					   appid == d.AppId;
 			});
-			return result;
 		}
 
 		public void UpdateKeyHandle(string keyId, byte[] newKeyHandle)
@@ -269,8 +263,7 @@ namespace FidoManager.Asm
 			{
 				stringSid.Append(hashSid[k].ToString("x2"));
 			}
-			var reval = stringSid.ToString() + ".txt";
-			return reval;
+			return stringSid.ToString() + ".txt";
 		}
 
 

@@ -159,7 +159,7 @@ namespace FidoManager.Client
                   {
                      //get the version which the client support.
                      int result = 0;
-                     Client.ErrorCode regVersionErrCode = (Client.ErrorCode)uafMessage.VersionNegotiatedMessage(out result);
+                     Client.ErrorCode regVersionErrCode = uafMessage.VersionNegotiatedMessage(out result);
                      if (regVersionErrCode != Client.ErrorCode.NO_ERROR)
                      {
                         return regVersionErrCode;
@@ -597,7 +597,7 @@ namespace FidoManager.Client
             Asm.IAsmCommunicator asmCommunicator = Asm.AsmOrchestrator.GetAsmCommunicator();
 
             int result = 0;
-            Client.ErrorCode notifyVersionErrCode = (Client.ErrorCode)uafMessage.VersionNegotiatedMessage(out result);
+            Client.ErrorCode notifyVersionErrCode = uafMessage.VersionNegotiatedMessage(out result);
             if (notifyVersionErrCode != Client.ErrorCode.NO_ERROR)
             {
                return;
@@ -875,8 +875,7 @@ namespace FidoManager.Client
             var response = await httpRequest.GetAsync(endpoint);
             if (response != null && response.IsSuccessStatusCode && response.Content.Headers.ContentType.ToString().Contains("application/fido.trusted-apps+json"))
             {
-               var responseContent = await response.Content.ReadAsStringAsync();
-               responseData = responseContent;
+               responseData = await response.Content.ReadAsStringAsync();
                break;
             }
             else if (response != null && (int)response.StatusCode >= 300 && (int)response.StatusCode < 400)

@@ -159,7 +159,7 @@ namespace FidoManager.Provisioning
             {
                 if (Delays == null || Delays.Count == 0)
                 {
-                    return (int)-2;   // negative value indicates no retry
+                    return -2;   // negative value indicates no retry
                 }
 
                 if (CurrentIndex >= Delays.Count)
@@ -174,7 +174,7 @@ namespace FidoManager.Provisioning
                         {
                             if (Delays[CurrentIndex].lowValue >= Delays[CurrentIndex].highValue)
                             {
-                                return (int)-2;
+                                return -2;
                             }
 
                             // The counter is incremented before it is checked, so maxIterations N
@@ -193,7 +193,7 @@ namespace FidoManager.Provisioning
                                 ldelay = (UInt32)rndRetry.Next((int)Delays[CurrentIndex].lowValue, (int)Delays[CurrentIndex].highValue);
                                 if (ldelay <= 0)
                                 {
-                                    return (int)-2;
+                                    return -2;
                                 }
                             }
                         }
@@ -212,7 +212,7 @@ namespace FidoManager.Provisioning
                                 ldelay = Delays[CurrentIndex].opVal;
                                 if (ldelay <= 0)
                                 {
-                                    return (int)-2;
+                                    return -2;
                                 }
                             }
                         }
@@ -223,7 +223,7 @@ namespace FidoManager.Provisioning
                             // item, or right after a reset, it returns -2.
                             if (CurrentDelay <= 0)
                             {
-                                return (int)-2;
+                                return -2;
                             }
 
                             ldelay = CurrentDelay * Delays[CurrentIndex].opVal;
@@ -239,7 +239,7 @@ namespace FidoManager.Provisioning
                         {
                             if (Delays[CurrentIndex].opVal == 0)
                             {
-                                return (int)-2;
+                                return -2;
                             }
 
                             ldelay = CurrentDelay + Delays[CurrentIndex].opVal;
@@ -258,7 +258,7 @@ namespace FidoManager.Provisioning
                         {
                             if (CurrentDelay <= 0)
                             {
-                                return (int)-2;
+                                return -2;
                             }
 
                             ldelay = CurrentDelay;
@@ -271,7 +271,7 @@ namespace FidoManager.Provisioning
                             if (CurrentIndex == 0)
                             {
                                 // infinite loop of nothing is going to happen
-                                return (int)-2;
+                                return -2;
                             }
 
                             // start retry policy at 0
@@ -280,7 +280,7 @@ namespace FidoManager.Provisioning
                         }
                     default :
                         {
-                            return (int)-2; // negative value indicates no retry
+                            return -2; // negative value indicates no retry
                         }
 
                 }
@@ -650,12 +650,12 @@ namespace FidoManager.Provisioning
                 m_Log.Debug("We have the needed Blob");
                 // A missing or unreadable file returns null, and the caller then starts fresh
                 // provisioning.
-                return FoundBlob as T;
+                return FoundBlob;
             }
             catch (Exception ex)
             {
                 m_Log.Error("EXCEPTION While loading the blob -:", ex);
-                return null as T;
+                return null;
             }
         }
 
@@ -665,7 +665,7 @@ namespace FidoManager.Provisioning
         }
         protected async Task<T> GetDataFromBackEnd<T>(string restEndPoint) where T : class
         {
-            return await PostOrGetData<T>(null as T, restEndPoint, HttpMethods.Get);
+            return await PostOrGetData<T>(null, restEndPoint, HttpMethods.Get);
         }
 
         private enum HttpMethods { Get, Post };
