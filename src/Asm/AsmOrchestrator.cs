@@ -329,13 +329,13 @@ namespace FidoManager.Asm
 									{
 										authInfo.title = Resource.SilentAuthTitleText;
 										authInfo.description = Resource.SilentAuthDescriptionText;
-										authInfo.attachmentHint = 1;    // STRONGLY_BOUND	(1) as per spec.
+										authInfo.attachmentHint = AuthnrCharactistics.ATTACHMENT_HINT_INTERNAL;
 									}
 									else if (metaAuthInfo.IsFingerPrintAuthenticator())
 									{
 										authInfo.title = Resource.FingerprintAuthTitleText;
 										authInfo.description = Resource.FingerprintAuthDescriptionText;
-										authInfo.attachmentHint = 1;    // STRONGLY_BOUND	(1) as per spec.
+										authInfo.attachmentHint = AuthnrCharactistics.ATTACHMENT_HINT_INTERNAL;
 									}
 								}
 							}

@@ -392,7 +392,7 @@ namespace FidoManager.Client
                   return Client.ErrorCode.UNKNOWN;
                }
 
-               if (code == CommonLib.UserConsent.ConsentCode.ACCEPTED && (meta.AuthInfo.userVerification & 512u) == 512u)
+               if (code == CommonLib.UserConsent.ConsentCode.ACCEPTED && (meta.AuthInfo.userVerification & Asm.AuthnrCharactistics.USER_VERIFY_NONE) == Asm.AuthnrCharactistics.USER_VERIFY_NONE)
                {
                   string domain = string.Empty;
                   try
@@ -491,7 +491,7 @@ namespace FidoManager.Client
                   return Client.ErrorCode.NO_SUITABLE_AUTHENTICATOR;
                }
 
-               if (meta.AuthInfo.tcDisplay == 0 && request.transaction != null)
+               if (meta.AuthInfo.tcDisplay == Asm.AuthnrCharactistics.TRANSACTION_CONFIRMATION_DISPLAY_NOT_SUPPORTED && request.transaction != null)
                {
                   return Client.ErrorCode.INVALID_TRANSACTION_CONTENT;
                }

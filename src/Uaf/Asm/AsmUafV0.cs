@@ -60,7 +60,7 @@ namespace FidoManager.Uaf.Asm
             {
                 // Only second-factor authenticators are checked; aaid has to be at least 4
                 // characters or Substring throws.
-                if (this.aaid.Substring(0,4) == "8086")
+                if (this.aaid.Substring(0,4) == Constants.INTEL_VENDOR_ID)
                 {
                     return true;
                 }

@@ -138,8 +138,8 @@ namespace FidoManager.Uaf.Client
                     // only when neither side has it set. Example: criteria 0x0006 and
                     // authenticator 0x0002 share bit 0x0002 and match; criteria 0x0402 and
                     // authenticator 0x0002 do not.
-                    if( (m.userVerification & 1024u) == 0 &&
-                        (auth.AuthInfo.userVerification & 1024u) == 0 )
+                    if( (m.userVerification & AuthnrCharactistics.USER_VERIFY_ALL) == 0 &&
+                        (auth.AuthInfo.userVerification & AuthnrCharactistics.USER_VERIFY_ALL) == 0 )
                     {
                         if((m.userVerification & auth.AuthInfo.userVerification) != 0)
                         {
