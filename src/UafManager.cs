@@ -6,7 +6,7 @@ using FidoManager.Resources;
 
 ///////////////////////////////////////////////////////////////////////////////////
 //                                                                               //
-//  FILE: Manager.cs                                                             //
+//  FILE: UafManager.cs                                                          //
 //  PURPOSE: This file encompasses the enclosing class to start and stop the     //
 //           FIDO UAF Feature.                                                   //
 //                                                                               //

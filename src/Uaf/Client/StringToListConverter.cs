@@ -8,7 +8,7 @@ using Newtonsoft.Json.Bson;
 namespace FidoManager.Uaf.Client
 {
     /// <summary>
-    /// This converter was created to allow both String and List<String> on assertionscheme
+    /// This converter was created to allow both String and List<String> on vendorID
     /// </summary>
     class StringToListConverter<T> : JsonConverter
     {
